@@ -255,7 +255,7 @@ namespace LanreLor.Mail.Smtp
                                     mea = new MessageEventArgs();
                                     mea.CapturedFrom = RemoteIP;
 
-                                    Match m = Regex.Match(data, "from: (?<from>.+)", RegexOptions.IgnoreCase);
+                                    Match m = Regex.Match(data, @"from:\s*(?<from>\S+)", RegexOptions.IgnoreCase);
 
                                     if (m.Success)
                                     {
@@ -276,9 +276,9 @@ namespace LanreLor.Mail.Smtp
                             }
                         case "RCPT":
                             {
-                                if (this._Status == enumStatus.MailerIdentified || this._Status == enumStatus.Data)
+                                if (this._Status == enumStatus.MailerIdentified || this._Status == enumStatus.Addressed)
                                 {
-                                    Match m = Regex.Match(data, "to: (?<to>.+)", RegexOptions.IgnoreCase);
+                                    Match m = Regex.Match(data, @"to:\s*(?<to>\S+)", RegexOptions.IgnoreCase);
 
                                     if (m.Success)
                                     {
@@ -310,7 +310,7 @@ namespace LanreLor.Mail.Smtp
                                         mea = null;
                                     }
 
-                                    this._Status = StickyMailEngine.enumStatus.Data;
+                                    this._Status = StickyMailEngine.enumStatus.HostIdentified;
                                     this.WriteOk();
                                 }
                                 else

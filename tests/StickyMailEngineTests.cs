@@ -30,5 +30,65 @@ namespace LanreLor.Mail.Smtp.Tests
                     session.Events.Skip(2).Take(7));
             }
         }
+
+        [Fact]
+        public void ReceivesMessagesOverOneConnection()
+        {
+            using (Session session = new Session())
+            {
+                session.Send("EHLO client.test");
+                Assert.Equal("250 OK", session.Send("MAIL FROM:<a@x.test> SIZE=160"));
+                Assert.Equal("250 OK", session.Send("RCPT TO:<b@x.test>"));
+                Assert.Equal("250 OK", session.Send("rcpt to: <c@x.test>"));
+                Assert.StartsWith("354 ", session.Send("DATA"));
+                Assert.Equal("250 OK", session.Send("Message-ID: <1@x.test>\r\nSubject: First\r\n\r\nHello\r\n."));
+                Assert.Equal("250 OK", session.Send("mail from: <d@x.test>"));
+                Assert.Equal("250 OK", session.Send("RCPT TO:<e@x.test>"));
+                Assert.StartsWith("354 ", session.Send("DATA"));
+                Assert.Equal("250 OK", session.Send("Subject: Second\r\n\r\nHello again\r\n."));
+                session.Send("QUIT");
+                Assert.True(session.Ended());
+
+                Assert.Equal(2, session.Messages.Count);
+                MessageEventArgs first = session.Messages[0], second = session.Messages[1];
+                Assert.Equal("<a@x.test>", first.From);
+                Assert.Equal(new[] { "<b@x.test>", "<c@x.test>" }, first.To.Cast<String>());
+                Assert.Equal("First", first.Subject.Trim());
+                Assert.Equal("1@x.test", first.MessageId);
+                Assert.Equal("127.0.0.1", first.CapturedFrom.ToString());
+                Assert.Equal("<d@x.test>", second.From);
+                Assert.Equal(new[] { "<e@x.test>" }, second.To.Cast<String>());
+                Assert.Equal("Second", second.Subject.Trim());
+                Assert.True(Guid.TryParse(second.MessageId, out _));
+                Assert.DoesNotContain(session.Events, e => e.StartsWith("problem"));
+            }
+        }
+
+        [Fact]
+        public void AnswersErrorsInTheDialogue()
+        {
+            using (Session session = new Session())
+            {
+                session.Send("HELO client.test");
+                Assert.StartsWith("501 ", session.Send("MAIL <a@x.test>"));
+                Assert.StartsWith("503 ", session.Send("RCPT TO:<b@x.test>"));
+                Assert.StartsWith("503 ", session.Send("DATA"));
+                session.Send("MAIL FROM:<a@x.test>");
+                Assert.Equal("250 OK", session.Send("RSET"));
+                Assert.StartsWith("503 ", session.Send("RCPT TO:<b@x.test>"));
+                session.Send("MAIL FROM:<a@x.test>");
+                session.Send("RCPT TO:<b@x.test>");
+                session.Send("DATA");
+                Assert.Equal("250 OK", session.Send("Subject: Hi\r\n\r\nHi\r\n."));
+                Assert.StartsWith("503 ", session.Send("RCPT TO:<b@x.test>"));
+                Assert.StartsWith("503 ", session.Send("DATA"));
+                Assert.Equal("250 OK", session.Send("NOOP"));
+                Assert.StartsWith("252 ", session.Send("VRFY b@x.test"));
+                Assert.StartsWith("502 ", session.Send("XYZW"));
+                Assert.StartsWith("502 ", session.Send("HI"));
+                Assert.Equal("250 Good bye", session.Send("QUIT"));
+                Assert.Single(session.Messages);
+            }
+        }
     }
 }
