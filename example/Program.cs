@@ -22,8 +22,8 @@ namespace LanreLor.Mail.Smtp.Example
 
                 engine.Connected += (sender, e) => Console.WriteLine("Connected: {0}", e.RemoteIP);
                 engine.Disconnected += (sender, e) => Console.WriteLine("Disconnected: {0}", e.RemoteIP);
-                engine.DataRecieved += (sender, e) => Console.Write("C: {0}", e.Text);
-                engine.DataTransmitted += (sender, e) => Console.Write("S: {0}", e.Text);
+                engine.DataRecieved += (sender, e) => Console.WriteLine("C: {0}", e.Text?.TrimEnd());
+                engine.DataTransmitted += (sender, e) => Console.WriteLine("S: {0}", e.Text.TrimEnd());
                 engine.InternalProblem += (sender, e) => Console.WriteLine("Problem: {0}", e.Text);
                 engine.MessageReceived += (sender, e) =>
                 {

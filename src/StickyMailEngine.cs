@@ -30,6 +30,7 @@ namespace LanreLor.Mail.Smtp
         private NetworkStream _NetworkStream;
         private String _BannerText;
         private String _ConnectedId;
+        private IPAddress _RemoteIP;
 
         private enum enumStatus { Connected = 0, HostIdentified = 1, MailerIdentified = 2, Addressed = 3, Data = 4, Disconnected = 5 };
         private enumStatus _Status;
@@ -174,7 +175,7 @@ namespace LanreLor.Mail.Smtp
             {
                 this._Socket = this._Listener.AcceptSocket();
 
-                IPAddress RemoteIP = ((IPEndPoint)this._Socket.RemoteEndPoint).Address;
+                IPAddress RemoteIP = this._RemoteIP = ((IPEndPoint)this._Socket.RemoteEndPoint).Address;
 
                 if (Connected != null)
                 {
@@ -194,7 +195,11 @@ namespace LanreLor.Mail.Smtp
                         DataRecieved(this, new DataEventArgs(RemoteIP, data));
                     }
 
-                    if (data == null) break; // We've lost the connection...
+                    if (data == null) // We've lost the connection...
+                    {
+                        Disconnect();
+                        break;
+                    }
 
                     if (data.Trim().Length < 4)
                     {
@@ -336,7 +341,7 @@ namespace LanreLor.Mail.Smtp
             {
                 if (InternalProblem != null)
                 {
-                    InternalProblem(this, new DataEventArgs(((IPEndPoint)this._Socket.RemoteEndPoint).Address, e.Message));
+                    InternalProblem(this, new DataEventArgs(this._RemoteIP, e.Message));
                 }
                 Disconnect();
             }
@@ -346,16 +351,20 @@ namespace LanreLor.Mail.Smtp
         /// </summary>
         public void Disconnect()
         {
-            IPAddress RemoteIP = ((IPEndPoint)this._Socket.RemoteEndPoint).Address;
+            if (this._Status == enumStatus.Disconnected) return; // Already ended, by the host, the client or a problem
+            this._Status = enumStatus.Disconnected;
+            IPAddress RemoteIP = this._RemoteIP;
 
             if (this._Socket != null && this._Socket.Connected)
             {
                 this.WriteLine("250 Good bye");
+            }
+            if (this._NetworkStream != null)
+            {
                 this._NetworkStream.Close();
             }
 
             this._ConnectedId = null;
-            this._Status = enumStatus.Disconnected;
             if (Disconnected != null)
             {
                 Disconnected(this, new ConnectionEventArgs(RemoteIP));

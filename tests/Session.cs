@@ -80,9 +80,10 @@ namespace LanreLor.Mail.Smtp.Tests
             return this._Thread.Join(20000);
         }
 
-        public void Close()
+        /// <summary>Ends the client's side of the connection without QUIT; replies can still be read.</summary>
+        public void Hangup()
         {
-            this._Client.Close();
+            this._Client.Client.Shutdown(SocketShutdown.Send);
         }
 
         public void Dispose()

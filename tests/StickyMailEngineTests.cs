@@ -90,5 +90,49 @@ namespace LanreLor.Mail.Smtp.Tests
                 Assert.Single(session.Messages);
             }
         }
+
+        [Fact]
+        public void EndsSessions()
+        {
+            using (Session session = new Session())
+            {
+                Assert.Equal("250 Good bye", session.Send("QUIT"));
+                AssertEnded(session);
+            }
+            using (Session session = new Session())
+            {
+                session.Send("HELO client.test");
+                session.Hangup();
+                Assert.Equal("250 Good bye", session.Reply());
+                AssertEnded(session);
+            }
+            using (Session session = new Session())
+            {
+                session.Send("HELO client.test");
+                session.Engine.Disconnect();
+                Assert.Equal("250 Good bye", session.Reply());
+                AssertEnded(session);
+            }
+            using (Session session = new Session(null, (sender, e) => throw new InvalidOperationException("handler failed")))
+            {
+                session.Send("HELO client.test");
+                session.Send("MAIL FROM:<a@x.test>");
+                session.Send("RCPT TO:<b@x.test>");
+                session.Send("DATA");
+                Assert.Equal("250 Good bye", session.Send("Subject: Hi\r\n\r\nHi\r\n."));
+                AssertEnded(session);
+                Assert.Contains("problem handler failed", session.Events);
+            }
+        }
+
+        /// <summary>Connect() has returned with nothing escaping, the connection is closed and Disconnected was raised once.</summary>
+        private static void AssertEnded(Session session)
+        {
+            Assert.Null(session.Reply());
+            Assert.True(session.Ended());
+            Assert.Null(session.Escaped);
+            Assert.Single(session.Events, e => e == "disconnected 127.0.0.1");
+            Assert.Null(session.Engine.ConnectedId);
+        }
     }
 }
