@@ -28,6 +28,7 @@ namespace LanreLor.Mail.Smtp
         private TcpListener _Listener;
         private Socket _Socket;
         private NetworkStream _NetworkStream;
+        private BufferedStream _BufferedStream; // Reads _ReadCount bytes at a time and keeps what follows a terminator for the next Read()
         private String _BannerText;
         private String _ConnectedId;
         private IPAddress _RemoteIP;
@@ -99,37 +100,36 @@ namespace LanreLor.Mail.Smtp
 
         private String Read(string terminator)
         {
-            byte[] bytes = new byte[_ReadCount];
-            string data = null;
-            long totalBytes = 0;
+            byte[] ending = Encoding.UTF8.GetBytes(terminator);
+            MemoryStream bytes = new MemoryStream();
             bool tooLarge = false;
 
             try
             {
                 do
                 {
-                    int numBytes = this._NetworkStream.Read(bytes, 0, _ReadCount);
+                    int nextByte = this._BufferedStream.ReadByte();
 
-                    if (numBytes == 0)
+                    if (nextByte < 0)
                     {
-                        break;
+                        return null; // The connection closed before the terminator arrived
                     }
                     else
                     {
-                        totalBytes += numBytes;
-                        if (totalBytes > (long)_MaxReadSize + terminator.Length)
+                        bytes.WriteByte((byte)nextByte);
+                        if (bytes.Length > (long)_MaxReadSize + terminator.Length)
                         {
                             tooLarge = true;
                             break;
                         }
-                        data = data + Encoding.UTF8.GetString(bytes, 0, numBytes);
                     }
 
-                } while (data.EndsWith(terminator) != true);
+                } while (bytes.GetBuffer().AsSpan(0, (int)bytes.Length).EndsWith(ending) != true);
             }
             catch (Exception) // Generic problems with the network stream
             {
                 this.Disconnect();
+                return null;
             }
 
             if (tooLarge)
@@ -137,7 +137,7 @@ namespace LanreLor.Mail.Smtp
                 this.Disconnect();
                 return null;
             }
-            return data;
+            return Encoding.UTF8.GetString(bytes.GetBuffer(), 0, (int)bytes.Length);
         }
         private void WriteLine(string data)
         {
@@ -183,6 +183,7 @@ namespace LanreLor.Mail.Smtp
                 }
 
                 this._NetworkStream = new NetworkStream(this._Socket, FileAccess.ReadWrite, true);
+                this._BufferedStream = new BufferedStream(this._NetworkStream, _ReadCount);
 
                 this.WriteLine(String.Format("220 {0} {1:ddd}, {1:dd} {1:MMM} {1:yyyy} {1:hh:mm:ss} {1:zzz}", this._BannerText, DateTime.Now));
 
@@ -307,7 +308,10 @@ namespace LanreLor.Mail.Smtp
                                 if (this._Status == enumStatus.Addressed || this._Status == enumStatus.Data)
                                 {
                                     this.WriteLine("354 Send Data, end with <CRLF>.<CRLF>");
-                                    mea.Data = Read(_DataTerminator);
+                                    String message = Read(_DataTerminator);
+
+                                    if (message == null) break; // Lost the connection, or the data was too large
+                                    mea.Data = message;
 
                                     if (this.MessageReceived != null)
                                     {

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -122,6 +123,44 @@ namespace LanreLor.Mail.Smtp.Tests
                 Assert.Equal("250 Good bye", session.Send("Subject: Hi\r\n\r\nHi\r\n."));
                 AssertEnded(session);
                 Assert.Contains("problem handler failed", session.Events);
+            }
+        }
+
+        [Fact]
+        public void TakesPipelinedCommandsAndLimitsData()
+        {
+            String body = "Subject: Big\r\n\r\n" + String.Concat(Enumerable.Repeat(new String('x', 998) + "\r\n", 20000));
+            using (Session session = new Session())
+            {
+                session.Send("EHLO client.test");
+                session.Write("MAIL FROM:<a@x.test>\r\nRCPT TO:<b@x.test>\r\nRCPT TO:<c@x.test>\r\nDATA\r\n");
+                Assert.Equal(new[] { "250 OK", "250 OK", "250 OK" }, new[] { session.Reply(), session.Reply(), session.Reply() });
+                Assert.StartsWith("354 ", session.Reply());
+                session.Write(body + ".\r\nQUIT\r\n");
+                Assert.Equal("250 OK", session.Reply());
+                Assert.Equal("250 Good bye", session.Reply());
+                Assert.True(session.Ended());
+                Assert.Equal(body + ".\r\n", session.Messages.Single().Data);
+                Assert.Equal(new[] { "<b@x.test>", "<c@x.test>" }, session.Messages.Single().To.Cast<String>());
+            }
+            using (Session session = new Session())
+            {
+                session.Send("HELO client.test");
+                session.Send("MAIL FROM:<a@x.test>");
+                session.Send("RCPT TO:<b@x.test>");
+                session.Send("DATA");
+                try
+                {
+                    session.Write(new String('x', 52428800 + 100));
+                }
+                catch (IOException) // The engine closes the connection while the client still writes
+                {
+                }
+                Assert.True(session.Ended());
+                Assert.Null(session.Escaped);
+                Assert.Empty(session.Messages);
+                Assert.Single(session.Events, e => e == "disconnected 127.0.0.1");
+                Assert.DoesNotContain(session.Events, e => e.StartsWith("problem"));
             }
         }
 
