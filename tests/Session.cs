@@ -74,6 +74,15 @@ namespace LanreLor.Mail.Smtp.Tests
             return this.Reply();
         }
 
+        /// <summary>Identifies the client and opens a message from a@x.test to b@x.test, up to the 354 reply.</summary>
+        public void StartMessage()
+        {
+            foreach (String line in new[] { "HELO client.test", "MAIL FROM:<a@x.test>", "RCPT TO:<b@x.test>", "DATA" })
+            {
+                this.Send(line);
+            }
+        }
+
         /// <summary>Waits for Connect() to return.</summary>
         public bool Ended()
         {

@@ -77,9 +77,7 @@ namespace LanreLor.Mail.Smtp.Tests
                 session.Send("MAIL FROM:<a@x.test>");
                 Assert.Equal("250 OK", session.Send("RSET"));
                 Assert.StartsWith("503 ", session.Send("RCPT TO:<b@x.test>"));
-                session.Send("MAIL FROM:<a@x.test>");
-                session.Send("RCPT TO:<b@x.test>");
-                session.Send("DATA");
+                session.StartMessage();
                 Assert.Equal("250 OK", session.Send("Subject: Hi\r\n\r\nHi\r\n."));
                 Assert.StartsWith("503 ", session.Send("RCPT TO:<b@x.test>"));
                 Assert.StartsWith("503 ", session.Send("DATA"));
@@ -116,10 +114,7 @@ namespace LanreLor.Mail.Smtp.Tests
             }
             using (Session session = new Session(null, (sender, e) => throw new InvalidOperationException("handler failed")))
             {
-                session.Send("HELO client.test");
-                session.Send("MAIL FROM:<a@x.test>");
-                session.Send("RCPT TO:<b@x.test>");
-                session.Send("DATA");
+                session.StartMessage();
                 Assert.Equal("250 Good bye", session.Send("Subject: Hi\r\n\r\nHi\r\n."));
                 AssertEnded(session);
                 Assert.Contains("problem handler failed", session.Events);
@@ -145,10 +140,7 @@ namespace LanreLor.Mail.Smtp.Tests
             }
             using (Session session = new Session())
             {
-                session.Send("HELO client.test");
-                session.Send("MAIL FROM:<a@x.test>");
-                session.Send("RCPT TO:<b@x.test>");
-                session.Send("DATA");
+                session.StartMessage();
                 try
                 {
                     session.Write(new String('x', 52428800 + 100));
