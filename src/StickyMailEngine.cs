@@ -185,7 +185,7 @@ namespace LanreLor.Mail.Smtp
                 this._NetworkStream = new NetworkStream(this._Socket, FileAccess.ReadWrite, true);
                 this._BufferedStream = new BufferedStream(this._NetworkStream, _ReadCount);
 
-                this.WriteLine(String.Format("220 {0} {1:ddd}, {1:dd} {1:MMM} {1:yyyy} {1:hh:mm:ss} {1:zzz}", this._BannerText, DateTime.Now));
+                this.WriteLine(String.Format("220 {0} {1:ddd}, {1:dd} {1:MMM} {1:yyyy} {1:HH:mm:ss} {1:zzz}", this._BannerText, DateTime.Now));
 
                 while (this._Socket.Connected)
                 {
@@ -361,7 +361,7 @@ namespace LanreLor.Mail.Smtp
 
             if (this._Socket != null && this._Socket.Connected)
             {
-                this.WriteLine("250 Good bye");
+                this.WriteLine("221 Good bye");
             }
             if (this._NetworkStream != null)
             {

@@ -85,7 +85,7 @@ namespace LanreLor.Mail.Smtp.Tests
                 Assert.StartsWith("252 ", session.Send("VRFY b@x.test"));
                 Assert.StartsWith("502 ", session.Send("XYZW"));
                 Assert.StartsWith("502 ", session.Send("HI"));
-                Assert.Equal("250 Good bye", session.Send("QUIT"));
+                Assert.Equal("221 Good bye", session.Send("QUIT"));
                 Assert.Single(session.Messages);
             }
         }
@@ -95,27 +95,29 @@ namespace LanreLor.Mail.Smtp.Tests
         {
             using (Session session = new Session())
             {
-                Assert.Equal("250 Good bye", session.Send("QUIT"));
+                Assert.Equal("221 Good bye", session.Send("QUIT"));
                 AssertEnded(session);
             }
             using (Session session = new Session())
             {
-                session.Send("HELO client.test");
+                session.StartMessage();
+                session.Write("Subject: Cut\r\n\r\nHalf a mess");
                 session.Hangup();
-                Assert.Equal("250 Good bye", session.Reply());
+                Assert.Equal("221 Good bye", session.Reply());
                 AssertEnded(session);
+                Assert.Empty(session.Messages);
             }
             using (Session session = new Session())
             {
                 session.Send("HELO client.test");
                 session.Engine.Disconnect();
-                Assert.Equal("250 Good bye", session.Reply());
+                Assert.Equal("221 Good bye", session.Reply());
                 AssertEnded(session);
             }
             using (Session session = new Session(null, (sender, e) => throw new InvalidOperationException("handler failed")))
             {
                 session.StartMessage();
-                Assert.Equal("250 Good bye", session.Send("Subject: Hi\r\n\r\nHi\r\n."));
+                Assert.Equal("221 Good bye", session.Send("Subject: Hi\r\n\r\nHi\r\n."));
                 AssertEnded(session);
                 Assert.Contains("problem handler failed", session.Events);
             }
@@ -133,7 +135,7 @@ namespace LanreLor.Mail.Smtp.Tests
                 Assert.StartsWith("354 ", session.Reply());
                 session.Write(body + ".\r\nQUIT\r\n");
                 Assert.Equal("250 OK", session.Reply());
-                Assert.Equal("250 Good bye", session.Reply());
+                Assert.Equal("221 Good bye", session.Reply());
                 Assert.True(session.Ended());
                 Assert.Equal(body + ".\r\n", session.Messages.Single().Data);
                 Assert.Equal(new[] { "<b@x.test>", "<c@x.test>" }, session.Messages.Single().To.Cast<String>());
