@@ -231,9 +231,9 @@ namespace LanreLor.Mail.Smtp
                                 this._ConnectedId = data.Substring(4).Trim();
 
                                 this.WriteLine(String.Format("250-Hello {0}", this._ConnectedId));
-                                this.WriteLine(String.Format("250-SIZE 52428800", this._ConnectedId));
+                                this.WriteLine(String.Format("250-SIZE {0}", StickyMailEngine._MaxReadSize));
 
-                                this.WriteLine(String.Format("250 PIPELINING", this._ConnectedId));
+                                this.WriteLine("250 PIPELINING");
                                 this._Status = StickyMailEngine.enumStatus.HostIdentified;
                                 break;
                             }
