@@ -65,7 +65,7 @@ namespace LanreLor.Mail.Smtp
 
                 if (m.Success)
                 {
-                    this._MessageId = m.Groups["id"].Value.ToString();
+                    this._MessageId = m.Groups["id"].Value;
                 }
                 else
                 {
@@ -74,7 +74,7 @@ namespace LanreLor.Mail.Smtp
                 m = Regex.Match(this._Data, @"subject:(?<subj>.+)\r\n", RegexOptions.IgnoreCase);
                 if (m.Success)
                 {
-                    this._Subject = m.Groups["subj"].Value.ToString();
+                    this._Subject = m.Groups["subj"].Value;
                 }
             }
         }

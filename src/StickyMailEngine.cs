@@ -117,7 +117,7 @@ namespace LanreLor.Mail.Smtp
                     else
                     {
                         bytes.WriteByte((byte)nextByte);
-                        if (bytes.Length > (long)_MaxReadSize + terminator.Length)
+                        if (bytes.Length > _MaxReadSize + terminator.Length)
                         {
                             tooLarge = true;
                             break;
@@ -265,7 +265,7 @@ namespace LanreLor.Mail.Smtp
 
                                     if (m.Success)
                                     {
-                                        mea.From = m.Groups["from"].Value.ToString().Trim();
+                                        mea.From = m.Groups["from"].Value.Trim();
                                         this._Status = StickyMailEngine.enumStatus.MailerIdentified;
                                         WriteOk();
                                     }
@@ -288,7 +288,7 @@ namespace LanreLor.Mail.Smtp
 
                                     if (m.Success)
                                     {
-                                        mea.To.Add(m.Groups["to"].Value.ToString().Trim());
+                                        mea.To.Add(m.Groups["to"].Value.Trim());
                                         this._Status = StickyMailEngine.enumStatus.Addressed;
                                         WriteOk();
                                     }
