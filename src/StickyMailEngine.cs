@@ -175,11 +175,11 @@ namespace LanreLor.Mail.Smtp
             {
                 this._Socket = this._Listener.AcceptSocket();
 
-                IPAddress RemoteIP = this._RemoteIP = ((IPEndPoint)this._Socket.RemoteEndPoint).Address;
+                this._RemoteIP = ((IPEndPoint)this._Socket.RemoteEndPoint).Address;
 
                 if (Connected != null)
                 {
-                    Connected(this, new ConnectionEventArgs(RemoteIP));
+                    Connected(this, new ConnectionEventArgs(this._RemoteIP));
                 }
 
                 this._NetworkStream = new NetworkStream(this._Socket, FileAccess.ReadWrite, true);
@@ -193,7 +193,7 @@ namespace LanreLor.Mail.Smtp
 
                     if (DataRecieved != null)
                     {
-                        DataRecieved(this, new DataEventArgs(RemoteIP, data));
+                        DataRecieved(this, new DataEventArgs(this._RemoteIP, data));
                     }
 
                     if (data == null) // We've lost the connection...
@@ -259,7 +259,7 @@ namespace LanreLor.Mail.Smtp
                                 if (this._Status == enumStatus.HostIdentified || this._Status == enumStatus.MailerIdentified)
                                 {
                                     mea = new MessageEventArgs();
-                                    mea.CapturedFrom = RemoteIP;
+                                    mea.CapturedFrom = this._RemoteIP;
 
                                     Match m = Regex.Match(data, @"from:\s*(?<from>\S+)", RegexOptions.IgnoreCase);
 
@@ -357,7 +357,6 @@ namespace LanreLor.Mail.Smtp
         {
             if (this._Status == enumStatus.Disconnected) return; // Already ended, by the host, the client or a problem
             this._Status = enumStatus.Disconnected;
-            IPAddress RemoteIP = this._RemoteIP;
 
             if (this._Socket != null && this._Socket.Connected)
             {
@@ -371,7 +370,7 @@ namespace LanreLor.Mail.Smtp
             this._ConnectedId = null;
             if (Disconnected != null)
             {
-                Disconnected(this, new ConnectionEventArgs(RemoteIP));
+                Disconnected(this, new ConnectionEventArgs(this._RemoteIP));
             }
         }
     }
